@@ -146,7 +146,7 @@ namespace ZaldaTec
 
         public static bool IsRunning(Process process)
         {
-            if (process == null)
+            if (process == null || process.HasExited)
                 return false;
 
             try

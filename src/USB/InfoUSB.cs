@@ -24,9 +24,9 @@ namespace ZaldaTec.USB
         public static ManagementEventWatcher watcher;
 
         /// <summary>
-        /// Never assigned here; while null, every logging call is skipped and GetLogs returns null.
+        /// Collects the log lines until GetLogs hands them out.
         /// </summary>
-        private static List<string> usbLogs;
+        private static List<string> usbLogs = new List<string>();
 
         /// <summary>
         /// Returns a copy and then empties the list, so each entry is handed out once.

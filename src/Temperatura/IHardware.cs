@@ -1,0 +1,11 @@
+namespace ZaldaTec.Temperatura
+{
+    interface IHardware
+    {
+        string Name { get; }
+
+        ISensor[] Sensors { get; }
+
+        void Update();
+    }
+}
