@@ -22,23 +22,18 @@ namespace System.Management
             return caminho;
         }
 
-        private static bool Comentario(string linha)
+        private static ManagementObject Objeto(string linha)
         {
             string texto = linha.Trim();
-            return texto.Length == 0 || texto.StartsWith("#");
+            return (texto.Length == 0 || texto.StartsWith("#")) ? null : new ManagementObject(linha.Split('\t'));
         }
 
-        public static List<ManagementObject> Ler()
+        public static List<ManagementObject> Ler(string classe = null)
         {
             string[] linhas;
             lock (trava)
                 linhas = File.ReadAllLines(Caminho());
-            return linhas.Where(l => !Comentario(l)).Select(l => new ManagementObject(l.TrimEnd('\r').Split('\t'))).ToList();
-        }
-
-        public static List<ManagementObject> Ler(string classe)
-        {
-            return Ler().Where(o => Igual(o.Classe, classe)).ToList();
+            return linhas.Select(Objeto).Where(o => o != null && (classe == null || Igual(o.Classe, classe))).ToList();
         }
 
         public static void Gravar(ManagementObject objeto)
@@ -46,22 +41,18 @@ namespace System.Management
             lock (trava)
             {
                 string[] linhas = File.ReadAllLines(Caminho());
-                for (int i = 0; i < linhas.Length; i++)
+                int i = Array.FindIndex(linhas, l =>
                 {
-                    if (Comentario(linhas[i]))
-                        continue;
-                    ManagementObject antigo = new ManagementObject(linhas[i].TrimEnd('\r').Split('\t'));
-                    if (Igual(antigo.Classe, objeto.Classe) && Igual(antigo.Identidade, objeto.Identidade))
-                    {
-                        linhas[i] = objeto.Linha;
-                        // Written aside and renamed, so that no reader sees a half-written file.
-                        File.WriteAllLines(Caminho() + ".novo", linhas);
-                        File.Replace(Caminho() + ".novo", Caminho(), null);
-                        return;
-                    }
-                }
+                    ManagementObject antigo = Objeto(l);
+                    return antigo != null && Igual(antigo.Classe, objeto.Classe) && Igual(antigo.Identidade, objeto.Identidade);
+                });
+                if (i < 0)
+                    throw new InvalidOperationException("Not found: " + objeto.Identidade);
+                linhas[i] = objeto.Linha;
+                // Written aside and renamed, so that no reader sees a half-written file.
+                File.WriteAllLines(Caminho() + ".novo", linhas);
+                File.Replace(Caminho() + ".novo", Caminho(), null);
             }
-            throw new InvalidOperationException("Not found: " + objeto.Identidade);
         }
 
         public static bool Igual(string a, string b)
@@ -96,12 +87,7 @@ namespace System.Management
 
         private int Indice(string nome)
         {
-            for (int i = 1; i < partes.Length; i++)
-            {
-                if (partes[i].StartsWith(nome + "=", StringComparison.OrdinalIgnoreCase))
-                    return i;
-            }
-            return -1;
+            return Array.FindIndex(partes, 1, p => p.StartsWith(nome + "=", StringComparison.OrdinalIgnoreCase));
         }
 
         internal string Valor(string nome)
@@ -130,26 +116,19 @@ namespace System.Management
             }
         }
 
+        // An association instance names this instance in one property and the related one in another.
         public ManagementObjectCollection GetRelated(string relatedClass)
         {
             List<ManagementObject> todos = Repositorio.Ler();
-            string id = Valor("DeviceID");
-            List<ManagementObject> relacionados = new List<ManagementObject>();
-            foreach (ManagementObject associacao in todos)
-            {
-                int meu = Array.FindIndex(associacao.partes, p => !p.StartsWith("DeviceID=", StringComparison.OrdinalIgnoreCase)
-                    && Repositorio.Igual(p.Substring(p.IndexOf('=') + 1), id));
-                if (meu < 1)
-                    continue;
-                for (int i = 1; i < associacao.partes.Length; i++)
-                {
-                    string outro = associacao.partes[i].Substring(associacao.partes[i].IndexOf('=') + 1);
-                    if (i != meu)
-                        relacionados.AddRange(todos.Where(o => Repositorio.Igual(o.Classe, relatedClass)
-                            && Repositorio.Igual(o.Valor("DeviceID"), outro) && !relacionados.Contains(o)));
-                }
-            }
-            return new ManagementObjectCollection(relacionados);
+            return new ManagementObjectCollection(todos.Where(o => Repositorio.Igual(o.Classe, relatedClass)
+                && todos.Any(a => a.Liga(Valor("DeviceID"), o.Valor("DeviceID")))).ToList());
+        }
+
+        private bool Liga(string id, string outro)
+        {
+            string[] valores = partes.Select(p => p.StartsWith("DeviceID=", StringComparison.OrdinalIgnoreCase) ? null : p.Substring(p.IndexOf('=') + 1)).ToArray();
+            int i = Array.FindIndex(valores, 1, v => Repositorio.Igual(v, id));
+            return i > 0 && Enumerable.Range(1, valores.Length - 1).Any(j => j != i && Repositorio.Igual(valores[j], outro));
         }
 
         public object InvokeMethod(string methodName, object[] args)
