@@ -63,7 +63,7 @@ namespace System.Management
 
     public class ManagementObject
     {
-        private readonly string[] partes;
+        private string[] partes;
 
         internal ManagementObject(string[] partes)
         {
@@ -101,7 +101,10 @@ namespace System.Management
         {
             int i = Indice(nome);
             if (i < 0)
-                throw new InvalidOperationException("Not found: " + nome);
+            {
+                Array.Resize(ref partes, partes.Length + 1);
+                i = partes.Length - 1;
+            }
             partes[i] = nome + "=" + valor;
         }
 
