@@ -29,30 +29,16 @@ namespace ZaldaTec.Temperatura.CPU
         {
         }
 
-        private class CPUHardware : IHardware
+        private class CPUHardware : Hardware
         {
-            private readonly string name;
-            private readonly List<Sensor> sensors = new List<Sensor>();
-
-            public CPUHardware(string name)
+            public CPUHardware(string name) : base(name)
             {
-                this.name = name;
-            }
-
-            public string Name
-            {
-                get { return name; }
-            }
-
-            public ISensor[] Sensors
-            {
-                get { return sensors.ToArray(); }
             }
 
             /// <summary>
             /// Reads every thermal zone again; CurrentTemperature is in tenths of kelvin.
             /// </summary>
-            public void Update()
+            public override void Update()
             {
                 int i = 0;
                 foreach (ManagementObject zona in new ManagementObjectSearcher("root\\WMI", "SELECT * FROM MSAcpi_ThermalZoneTemperature").Get())

@@ -47,7 +47,7 @@ namespace ZaldaTec.Temperatura.HD
             return null;
         }
 
-        private class HDHardware : IHardware
+        private class HDHardware : Hardware
         {
             // Attribute ids and the sensor names Computer reads: the first is a temperature, the
             // second a level (the current value), the rest factors (the raw value).
@@ -56,31 +56,18 @@ namespace ZaldaTec.Temperatura.HD
                 "SeekErrorRate", "SpinRetryCount", "ReallocationEventCount", "CurrentPendingSectorCount",
                 "UncorrectableSectorCount", "PowerOnHours" };
 
-            private readonly string name;
             private readonly string pnp;
-            private readonly List<Sensor> sensors = new List<Sensor>();
 
-            public HDHardware(string name, string pnp)
+            public HDHardware(string name, string pnp) : base(name)
             {
-                this.name = name;
                 this.pnp = pnp;
-            }
-
-            public string Name
-            {
-                get { return name; }
-            }
-
-            public ISensor[] Sensors
-            {
-                get { return sensors.ToArray(); }
             }
 
             /// <summary>
             /// VendorSpecific holds 12-byte attributes from offset 2: id, two flag bytes, current,
             /// worst, six raw bytes (little-endian) and one reserved; an id of 0 ends the list.
             /// </summary>
-            public void Update()
+            public override void Update()
             {
                 if (pnp == null)
                     return;
