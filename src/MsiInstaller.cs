@@ -269,7 +269,7 @@ namespace ZaldaTec
                                                               IntPtr.Zero,
                                                               false,
                                                               CREATE_UNICODE_ENVIRONMENT,
-                                                              IntPtr.Zero,
+                                                              pEnv,
                                                               @"C:\Windows\System32",
                                                               ref si,
                                                               out pi);
@@ -281,6 +281,7 @@ namespace ZaldaTec
                                     if ((resultado == WAIT_TIMEOUT))
                                     {
                                         sucesso = false;
+                                        timeout = true;
                                         Acao.LogMSG("CMD.USER: timeout ");
                                         TerminateProcess(pi.hProcess, 1);
                                     }
@@ -348,6 +349,10 @@ namespace ZaldaTec
                 process.StartInfo.Verb = "runas";
             }
             process.Start();
+            // Both pipes are read while the command runs, so one that writes more than a pipe
+            // holds does not wait on a full pipe until the time-out.
+            var saida = process.StandardOutput.ReadToEndAsync();
+            var erro = process.StandardError.ReadToEndAsync();
             var counter = 0;
             var timeoutv = minutes * 60;
             while (++counter < timeoutv)
@@ -360,7 +365,7 @@ namespace ZaldaTec
             timeout = (counter >= timeoutv);
             if (!timeout)
             {
-                resultado = process.StandardOutput.ReadToEnd();
+                resultado = saida.Result;
                 int i = resultado.IndexOf("\0");
                 if (i >= 0)
                 {
@@ -373,7 +378,7 @@ namespace ZaldaTec
                         resultado = resultado.Substring(0, i);
                     }
                 }
-                var s = process.StandardError.ReadToEnd();
+                var s = erro.Result;
                 i = s.IndexOf("\0");
                 if (i >= 0)
                 {
@@ -397,6 +402,7 @@ namespace ZaldaTec
             {
 
             }
+            process.Dispose();
             if ((timeout) && ((bRunUser) || (bAdmin)))
             {
                 resultado = RunExplorerUSER(path, fileName, program, out timeout);

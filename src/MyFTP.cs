@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.Security;
@@ -57,6 +59,21 @@ namespace ZaldaTec
             }
             return result;
         }
+        /// <summary>
+        /// Checks an SSH host key against the ones kept for the host in known_hosts in the
+        /// program's folder; a host seen for the first time is trusted and its key kept.
+        /// </summary>
+        static bool ChaveConhecida(string host, string chave)
+        {
+            string arquivo = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "known_hosts");
+            string[] linhas = File.Exists(arquivo) ? File.ReadAllLines(arquivo) : new string[0];
+            if (linhas.Any(l => l.StartsWith(host + " ")))
+            {
+                return linhas.Contains(host + " " + chave);
+            }
+            File.AppendAllText(arquivo, host + " " + chave + Environment.NewLine);
+            return true;
+        }
 
 
         static bool Download(bool sftp,bool ssl, string usuario, string senha, string origem, string destino)
@@ -107,6 +124,8 @@ namespace ZaldaTec
                     }
                     using (SftpClient sClient = new SftpClient(H, usuario, senha))
                     {
+                        // A host key other than the one kept for H fails the connect below.
+                        sClient.HostKeyReceived += (sender, e) => e.CanTrust = ChaveConhecida(H, e.HostKeyName + " " + Convert.ToBase64String(e.HostKey));
                         // Any connect or transfer error leaves result false; the disconnect below
                         // still runs in its own try so its failure cannot change the result.
                         try

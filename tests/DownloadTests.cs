@@ -13,6 +13,15 @@ namespace ZaldaTec.Tests
         private static readonly string Servidor = Environment.GetEnvironmentVariable("ZALDATEC_PASTA");
         private static readonly string Usuario = Environment.GetEnvironmentVariable("ZALDATEC_USUARIO");
         private static readonly string Senha = Environment.GetEnvironmentVariable("ZALDATEC_SENHA");
+        private static readonly string KnownHosts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "known_hosts");
+
+        /// <summary>
+        /// sshd gets a new host key each run, so each test starts with no key kept.
+        /// </summary>
+        public DownloadTests()
+        {
+            File.Delete(KnownHosts);
+        }
 
         private static string NovaPasta()
         {
@@ -48,6 +57,8 @@ namespace ZaldaTec.Tests
         {
             Assert.False(MyFTP.DownloadHTTPS("https://127.0.0.1", Usuario, Senha, "pequeno.bin", NovaPasta()));
             Assert.False(MyFTP.DownloadSFTP("127.0.0.1" + Servidor, Usuario, "errada", "grande.bin", NovaPasta()));
+            File.WriteAllText(KnownHosts, "127.0.0.1 ssh-ed25519 " + Convert.ToBase64String(new byte[51]) + "\n");
+            Assert.False(MyFTP.DownloadSFTP("127.0.0.1" + Servidor, Usuario, Senha, "grande.bin", NovaPasta()));
 
             string pasta = NovaPasta();
             Assert.False(MyFTP.DownloadFTP("ftp://127.0.0.1", Usuario, Senha, "", pasta));

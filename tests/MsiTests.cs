@@ -90,6 +90,10 @@ namespace ZaldaTec.Tests
 
             Assert.False(timeout);
             Assert.Equal(pacote.Pasta + "\n erro", saida);
+
+            saida = MsiInstaller.RunCmd("", "sh", "-c \"printf %0200000d 0\"", false, out timeout);
+            Assert.False(timeout);
+            Assert.Equal(200000, saida.Length);
         }
 
         [Theory]

@@ -289,9 +289,10 @@ namespace ZaldaTec.USB
                                     device.InvokeMethod("Enable", null);
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
-
+                            if (usbLogs != null)
+                                usbLogs.Add("Erro: " + ex.Message);
                         }
                     }
                     else
@@ -335,7 +336,11 @@ namespace ZaldaTec.USB
                 watcher.EventArrived += new EventArrivedEventHandler(DeviceInserted);
                 watcher.Start();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                if (usbLogs != null)
+                    usbLogs.Add("Erro: " + ex.Message);
+            }
         }
 
         /// <summary>
