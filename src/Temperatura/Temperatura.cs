@@ -131,13 +131,13 @@ namespace ZaldaTec.Temperatura
                                             // Keeps the highest reading seen so far. A sensor with
                                             // no value is passed over, and a reading not above the
                                             // current value changes nothing.
-                                            if (((float)(float)(sensor.Value.Value)) > (statusComputer.CpuTemperatureValue))
+                                            if (sensor.Value.Value > statusComputer.CpuTemperatureValue)
                                             {
-                                                statusComputer.CpuTemperatureValue = (float)(float)(sensor.Value.Value);
+                                                statusComputer.CpuTemperatureValue = sensor.Value.Value;
                                                 // The maximum comes from the same sensor that set
                                                 // the value, not from the highest maximum among all
                                                 // sensors.
-                                                statusComputer.CpuTemperatureMax = (float)(float)(sensor.Max.Value);
+                                                statusComputer.CpuTemperatureMax = sensor.Max.Value;
                                             }
                                         }
                                     }
@@ -200,41 +200,41 @@ namespace ZaldaTec.Temperatura
                                         // default.
                                         if (sensor.SensorType == SensorType.Temperature && sensor.Name.Equals("Temperature"))
                                         {
-                                            statusHD.HdTemperatureValue = ((float)(sensor.Value.Value));
+                                            statusHD.HdTemperatureValue = sensor.Value.Value;
                                         }
                                         else if (sensor.SensorType == SensorType.Level && sensor.Name.Equals("RemainingLife"))
                                         {
-                                            statusHD.HdRemainingLife = ((float)(sensor.Value.Value));
+                                            statusHD.HdRemainingLife = sensor.Value.Value;
                                         }
                                         else if (sensor.SensorType == SensorType.Factor)
                                         {
                                             if (sensor.Name.Equals("ReallocatedSectorsCount"))
                                             {
-                                                statusHD.HdBadBlocks = ((float)(sensor.Value.Value));
+                                                statusHD.HdBadBlocks = sensor.Value.Value;
                                             }
                                             else if (sensor.Name.Equals("SeekErrorRate"))
                                             {
-                                                statusHD.HdSeekErrorRate = ((float)(sensor.Value.Value));
+                                                statusHD.HdSeekErrorRate = sensor.Value.Value;
                                             }
                                             else if (sensor.Name.Equals("SpinRetryCount"))
                                             {
-                                                statusHD.HdSpinRetryCount = ((float)(sensor.Value.Value));
+                                                statusHD.HdSpinRetryCount = sensor.Value.Value;
                                             }
                                             else if (sensor.Name.Equals("ReallocationEventCount"))
                                             {
-                                                statusHD.HdReallocationEventCount = ((float)(sensor.Value.Value));
+                                                statusHD.HdReallocationEventCount = sensor.Value.Value;
                                             }
                                             else if (sensor.Name.Equals("CurrentPendingSectorCount"))
                                             {
-                                                statusHD.HdCurrentPendingSectorCount = ((float)(sensor.Value.Value));
+                                                statusHD.HdCurrentPendingSectorCount = sensor.Value.Value;
                                             }
                                             else if (sensor.Name.Equals("UncorrectableSectorCount"))
                                             {
-                                                statusHD.HdUncorrectableSectorCount = ((float)(sensor.Value.Value));
+                                                statusHD.HdUncorrectableSectorCount = sensor.Value.Value;
                                             }
                                             else if (sensor.Name.Equals("PowerOnHours"))
                                             {
-                                                statusHD.HdPowerOnHours = ((float)(sensor.Value.Value));
+                                                statusHD.HdPowerOnHours = sensor.Value.Value;
                                             }
 
                                         }
