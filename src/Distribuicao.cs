@@ -460,9 +460,9 @@ namespace ZaldaTec
                     distribuicao.Pguid = cpGetDisValor(7, distribuicao);
                     distribuicao.Arquivo = cpGetDisValor(8, distribuicao);
                     distribuicao.Parametro = cpGetDisValor(9, distribuicao);
-                    distribuicao.Comando1 = cpGetDisValor(RETORNO_FALHAAOINSTALAR, distribuicao);
-                    distribuicao.Comando2 = cpGetDisValor(RETORNO_JAEXISTECHECAGEM1, distribuicao);
-                    distribuicao.Comando3 = cpGetDisValor(RETORNO_JAEXISTECHECAGEM2, distribuicao);
+                    distribuicao.Comando1 = cpGetDisValor(10, distribuicao);
+                    distribuicao.Comando2 = cpGetDisValor(11, distribuicao);
+                    distribuicao.Comando3 = cpGetDisValor(12, distribuicao);
                     distribuicao.Confirma1 = cpGetDisValor(13, distribuicao);
                     distribuicao.Confirma2 = cpGetDisValor(14, distribuicao);
                     distribuicao.Remove1 = cpGetDisValor(15, distribuicao);
@@ -470,10 +470,10 @@ namespace ZaldaTec
                     distribuicao.Remove3 = cpGetDisValor(17, distribuicao);
                     distribuicao.Restart1 = cpGetDisCampoBool(18, distribuicao);
                     distribuicao.Restart2 = cpGetDisCampoBool(19, distribuicao);
-                    distribuicao.Tipo = cpGetDisCampoInt(RETORNO_FALHAAODESINSTALAR, distribuicao);
-                    distribuicao.Caminho = cpGetDisValor(RETORNO_EXEPAROU, distribuicao);
-                    distribuicao.Porta = cpGetDisCampoInt(RETORNO_FALHADECHECAGEM1, distribuicao);
-                    distribuicao.DominioP = cpGetDisValor(RETORNO_FALHADECHECAGEM2, distribuicao);
+                    distribuicao.Tipo = cpGetDisCampoInt(20, distribuicao);
+                    distribuicao.Caminho = cpGetDisValor(21, distribuicao);
+                    distribuicao.Porta = cpGetDisCampoInt(22, distribuicao);
+                    distribuicao.DominioP = cpGetDisValor(23, distribuicao);
                     distribuicao.UsrP = cpGetDisValor(24, distribuicao);
                     distribuicao.PwdP = cpGetDisValor(25, distribuicao);
                     distribuicao.RemoveParam = cpGetDisValor(26, distribuicao);
@@ -486,7 +486,7 @@ namespace ZaldaTec
                     distribuicao.status = 2;
                     distribuicao.rotina = 1;
                     distribuicao.subRotina = 1;
-                    distribuicao.retorno = 0; //SUCESSO
+                    distribuicao.retorno = RETORNO_SUCESSO;
                     distribuicao.info = "";
                 }
             }
