@@ -89,43 +89,43 @@ namespace ZaldaTec
                 }
                 if (sftp)
                 {
-                    string H = "";
-                    string P = "";
-                    bool h1 = false;
-                    bool p1 = false;
+                    string host = "";
+                    string caminho = "";
+                    bool achouPonto = false;
+                    bool achouBarra = false;
                     // The host is everything up to the first '/' after the first '.'; that '/' and
                     // the rest become the remote path. "sftp.example.com/dir/f.txt" gives host
                     // "sftp.example.com" and path "/dir/f.txt". A scheme prefix stays in the host,
                     // and with no '.' the whole string is the host and the path is empty.
-                    foreach (char C in origem)
+                    foreach (char c in origem)
                     {
-                        if (h1)
+                        if (achouPonto)
                         {       
-                            if (C == '/')
+                            if (c == '/')
                             {
-                                p1 = true;
+                                achouBarra = true;
                             }
                         }
                         else
                         {
-                            if (C == '.')
+                            if (c == '.')
                             {
-                                h1 = true;
+                                achouPonto = true;
                             }
                         }
-                        if (!p1)
+                        if (!achouBarra)
                         {
-                            H += C.ToString();
+                            host += c.ToString();
                         }
                         else
                         {
-                            P += C.ToString();
+                            caminho += c.ToString();
                         }
                     }
-                    using (SftpClient sClient = new SftpClient(H, usuario, senha))
+                    using (SftpClient sClient = new SftpClient(host, usuario, senha))
                     {
-                        // A host key other than the one kept for H fails the connect below.
-                        sClient.HostKeyReceived += (sender, e) => e.CanTrust = ChaveConhecida(H, e.HostKeyName + " " + Convert.ToBase64String(e.HostKey));
+                        // A host key other than the one kept for this host fails the connect below.
+                        sClient.HostKeyReceived += (sender, e) => e.CanTrust = ChaveConhecida(host, e.HostKeyName + " " + Convert.ToBase64String(e.HostKey));
                         // Any connect or transfer error leaves result false; the disconnect below
                         // still runs in its own try so its failure cannot change the result.
                         try
@@ -133,7 +133,7 @@ namespace ZaldaTec
                             sClient.Connect();
                             using (Stream stream = File.OpenWrite(destino))
                             {
-                                sClient.DownloadFile(P, stream);
+                                sClient.DownloadFile(caminho, stream);
                             }
                             result = File.Exists(destino);
                         }
