@@ -278,7 +278,7 @@ namespace ZaldaTec
                                 if (sucesso)
                                 {
                                     uint resultado = WaitForSingleObject(pi.hProcess, 120 * 1000);
-                                    if ((resultado == WAIT_TIMEOUT))
+                                    if (resultado == WAIT_TIMEOUT)
                                     {
                                         sucesso = false;
                                         timeout = true;
@@ -334,7 +334,7 @@ namespace ZaldaTec
 
             var process = new Process();
             process.StartInfo.FileName = fileName;
-            process.StartInfo.Arguments = QuoteProgram(arguments);
+            process.StartInfo.Arguments = program;
             Acao.LogMSG("CMD.SYS:" + process.StartInfo.Arguments);
             if (path.Length > 0)
             {
@@ -360,7 +360,7 @@ namespace ZaldaTec
                 if (!IsRunning(process))
                     break;
 
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
             }
             timeout = (counter >= timeoutv);
             if (!timeout)
