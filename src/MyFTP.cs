@@ -150,7 +150,7 @@ namespace ZaldaTec
                     }
                     return result;
                 }
-                FtpWebRequest requestFileDownload = (FtpWebRequest)WebRequest.Create(new System.Uri(origem));
+                FtpWebRequest requestFileDownload = (FtpWebRequest)WebRequest.Create(new Uri(origem));
                 requestFileDownload.Method = WebRequestMethods.Ftp.DownloadFile;
                 requestFileDownload.Credentials = new NetworkCredential(usuario, senha);
                 requestFileDownload.EnableSsl = ssl;
@@ -191,7 +191,7 @@ namespace ZaldaTec
                 {
                     File.Delete(destino);
                 }
-                using (System.Net.WebClient fileClient = new System.Net.WebClient())
+                using (WebClient fileClient = new WebClient())
                 {
                     // This sets the protocol for the whole process, not only this client, and
                     // allows TLS 1.2 only.
