@@ -8,8 +8,8 @@ namespace ZaldaTec.Temperatura
     {
         private readonly ISettings settings;        
 
-        private ZaldaTec.Temperatura.CPU.CPUGroup cpuGroup = null;
-        private ZaldaTec.Temperatura.HD.HarddriveGroup harddriveGroup = null;
+        private CPU.CPUGroup cpuGroup = null;
+        private HD.HarddriveGroup harddriveGroup = null;
 
         private bool isOpen= false;
         public bool IsOpen
@@ -53,8 +53,8 @@ namespace ZaldaTec.Temperatura
                         
             try
             {
-                this.cpuGroup = new ZaldaTec.Temperatura.CPU.CPUGroup(settings);
-                this.harddriveGroup = new ZaldaTec.Temperatura.HD.HarddriveGroup(settings);
+                this.cpuGroup = new CPU.CPUGroup(settings);
+                this.harddriveGroup = new HD.HarddriveGroup(settings);
                 this.IsOpen = true;
 
             }
@@ -110,7 +110,7 @@ namespace ZaldaTec.Temperatura
 
                 if (IsOpen)
                 {
-                    foreach (ZaldaTec.Temperatura.IHardware cpu in this.cpuGroup.Hardware)
+                    foreach (IHardware cpu in this.cpuGroup.Hardware)
                     {
                         try { cpu.Update(); }
                         catch (Exception) { }
@@ -118,7 +118,7 @@ namespace ZaldaTec.Temperatura
                         try
                         {
                             Console.WriteLine(cpu.Name);
-                            foreach (ZaldaTec.Temperatura.ISensor sensor in cpu.Sensors)
+                            foreach (ISensor sensor in cpu.Sensors)
                             {
                                 try
                                 {
@@ -174,7 +174,7 @@ namespace ZaldaTec.Temperatura
 
                 if (IsOpen & hd)
                 {
-                    foreach (ZaldaTec.Temperatura.IHardware HD in this.harddriveGroup.Hardware)
+                    foreach (IHardware HD in this.harddriveGroup.Hardware)
                     {
                         try { HD.Update(); }
                         catch (Exception) { }
@@ -190,7 +190,7 @@ namespace ZaldaTec.Temperatura
                             if (!statusHD.NomeHD.Equals("Generic Hard Disk"))
                             {
 
-                                foreach (ZaldaTec.Temperatura.ISensor sensor in HD.Sensors)
+                                foreach (ISensor sensor in HD.Sensors)
                                 {
                                     try
                                     {
